@@ -47,6 +47,9 @@ namespace SyviDor
             imageList = new ImageList();
             imageList.ColorDepth = ColorDepth.Depth32Bit;
             imageList.ImageSize = new Size(48, 48);
+            // Each image is disposed right after it is added. Mono's ImageList copies it only once
+            // its handle exists, so the handle is created first.
+            GC.KeepAlive(imageList.Handle);
 
             iconList = new ListView();
             iconList.Location = new Point(12, 38);

@@ -289,7 +289,11 @@ namespace SyviDor
             clockLabel.SetBounds(ClientSize.Width - clockWidth, 0, clockWidth, height);
 
             int size = Math.Min(controller.Config.iconSize + 8, height);
-            int groupWidth = shortcutButtons.Count * size;
+            foreach (Button button in folderButtons)
+                button.Size = new Size(TextRenderer.MeasureText(button.Text, button.Font).Width + 20, height - 8);
+            // Folder toolbars without a place of their own belong to the aligned group.
+            List<Button> following = folderButtons.Where(button => ((FolderToolbarItem)button.Tag).xPosition < 0).ToList();
+            int groupWidth = shortcutButtons.Count * size + following.Sum(button => button.Width + 4);
             string alignment = controller.GetAlignment(DeviceName);
             int x = alignment == "left" ? 4 : alignment == "right" ? clockLabel.Left - 4 - groupWidth : (ClientSize.Width - groupWidth) / 2;
             foreach (Button button in shortcutButtons)
@@ -298,14 +302,11 @@ namespace SyviDor
                 x += size;
             }
 
-            x += 4;
             foreach (Button button in folderButtons)
             {
-                FolderToolbarItem folder = (FolderToolbarItem)button.Tag;
-                int width = TextRenderer.MeasureText(button.Text, button.Font).Width + 20;
-                int left = folder.xPosition < 0 ? x : Math.Max(0, Math.Min(folder.xPosition, clockLabel.Left - width));
-                button.SetBounds(left, 4, width, height - 8);
-                if (folder.xPosition < 0) x += width + 4;
+                int xPosition = ((FolderToolbarItem)button.Tag).xPosition;
+                button.Location = new Point(xPosition < 0 ? x + 4 : Math.Max(0, Math.Min(xPosition, clockLabel.Left - button.Width)), 4);
+                if (xPosition < 0) x += button.Width + 4;
             }
         }
 

@@ -1,7 +1,7 @@
 #!/bin/sh
 # Starts SyviDor on Linux: builds it and the user32/shell32 stand-in, starts Xvfb with a primary
 # and a secondary screen and trayer as the system tray, then runs SyviDor under Mono with the
-# stand-ins on its library path and PATH. The X display is :1 unless SYVIDOR_DISPLAY names another.
+# stand-in on its library path. The X display is :1 unless SYVIDOR_DISPLAY names another.
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 display="${SYVIDOR_DISPLAY:-:1}"
@@ -14,4 +14,4 @@ sleep 1
 export DISPLAY="$display"
 trayer --edge top --align right --widthtype request --height 24 &
 tray=$!
-PATH="$root/stubs:$PATH" LD_LIBRARY_PATH="$root/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" mono "$root/src/bin/Debug/net48/SyviDor.exe"
+LD_LIBRARY_PATH="$root/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" mono "$root/src/bin/Debug/net48/SyviDor.exe"
