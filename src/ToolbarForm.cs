@@ -62,11 +62,11 @@ namespace SyviDor
             BackColor = Color.FromArgb(32, 32, 32);
             ForeColor = Color.White;
             Font = new Font("Segoe UI", 9.0f, FontStyle.Regular, GraphicsUnit.Point);
-            MouseUp += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Right) controller.RunSafely("Showing the toolbar menu", delegate { BuildBarMenu().Show(Cursor.Position); }); };
+            MouseUp += ShowBarMenuOnRightClick;
 
             clockLabel = new Label();
             clockLabel.TextAlign = ContentAlignment.MiddleCenter;
-            clockLabel.MouseUp += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Right) controller.RunSafely("Showing the toolbar menu", delegate { BuildBarMenu().Show(Cursor.Position); }); };
+            clockLabel.MouseUp += ShowBarMenuOnRightClick;
             Controls.Add(clockLabel);
             ApplyClockFont();
 
@@ -176,19 +176,30 @@ namespace SyviDor
             return new NativeMethods.APPBARDATA { cbSize = (uint)Marshal.SizeOf(typeof(NativeMethods.APPBARDATA)), hWnd = Handle };
         }
 
+        private void ShowBarMenuOnRightClick(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Right)
+                controller.RunSafely("Showing the toolbar menu", delegate { BuildBarMenu().Show(Cursor.Position); });
+        }
+
         private List<ShortcutItem> Shortcuts()
         {
-            List<ShortcutItem> list;
-            if (!controller.Config.monitors.TryGetValue(DeviceName, out list) || list == null)
-                controller.Config.monitors[DeviceName] = list = new List<ShortcutItem>();
-            return list;
+            return ListForThisScreen(controller.Config.monitors);
         }
 
         private List<FolderToolbarItem> FolderToolbars()
         {
-            List<FolderToolbarItem> list;
-            if (!controller.Config.folderToolbars.TryGetValue(DeviceName, out list) || list == null)
-                controller.Config.folderToolbars[DeviceName] = list = new List<FolderToolbarItem>();
+            return ListForThisScreen(controller.Config.folderToolbars);
+        }
+
+        /// <summary>
+        /// The screen's list in a per-screen dictionary, added when the screen has none yet.
+        /// </summary>
+        private List<T> ListForThisScreen<T>(Dictionary<string, List<T>> lists)
+        {
+            List<T> list;
+            if (!lists.TryGetValue(DeviceName, out list) || list == null)
+                lists[DeviceName] = list = new List<T>();
             return list;
         }
 
@@ -305,7 +316,7 @@ namespace SyviDor
             foreach (Button button in folderButtons)
             {
                 int xPosition = ((FolderToolbarItem)button.Tag).xPosition;
-                button.Location = new Point(xPosition < 0 ? x + 4 : Math.Max(0, Math.Min(xPosition, clockLabel.Left - button.Width)), 4);
+                button.Location = new Point(xPosition < 0 ? x + 4 : FolderToolbarLeft(button, xPosition), 4);
                 if (xPosition < 0) x += button.Width + 4;
             }
         }
@@ -316,7 +327,15 @@ namespace SyviDor
             // A small wobble during a click is not a drag.
             if (!dragging && Math.Abs(offset) < SystemInformation.DragSize.Width) return;
             dragging = true;
-            button.Left = Math.Max(0, Math.Min(dragStartLeft + offset, clockLabel.Left - button.Width));
+            button.Left = FolderToolbarLeft(button, dragStartLeft + offset);
+        }
+
+        /// <summary>
+        /// A placed folder toolbar stays on the bar, left of the clock.
+        /// </summary>
+        private int FolderToolbarLeft(Button button, int left)
+        {
+            return Math.Max(0, Math.Min(left, clockLabel.Left - button.Width));
         }
 
         private void UpdateClock()
@@ -339,8 +358,7 @@ namespace SyviDor
             Font old = clockLabel.Font;
             clockLabel.Font = new Font(Font.FontFamily, controller.GetClockFontSize(DeviceName), FontStyle.Regular, GraphicsUnit.Point);
             if (old != Font) old.Dispose();
-            clockLabel.Text = "";
-            UpdateClock();
+            clockLabel.Text = FormatClock(controller.GetClockFormat(DeviceName), DateTime.Now);
             LayoutBar();
         }
 
