@@ -235,7 +235,7 @@ namespace SyviDor
                 button.MouseUp += delegate(object sender, MouseEventArgs e)
                 {
                     if (e.Button == MouseButtons.Left && dragging)
-                        controller.RunSafely("Moving a folder toolbar", delegate { dragging = false; folder.xPosition = button.Left; controller.SaveConfig(); });
+                        controller.RunSafely("Moving a folder toolbar", delegate { dragging = false; folder.xPosition = button.Left; controller.SaveConfig(); LayoutBar(); });
                     else if (e.Button == MouseButtons.Left)
                         controller.RunSafely("Opening the folder toolbar " + folder.name, delegate { BuildFolderMenu(folder).Show(button, new Point(0, 0), ToolStripDropDownDirection.AboveRight); });
                     else if (e.Button == MouseButtons.Right)

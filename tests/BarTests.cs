@@ -173,21 +173,24 @@ namespace SyviDor.Tests
                 Assert.Equal("(empty)", placeholder.Text);
                 Assert.False(placeholder.Enabled);
 
-                Ui.Click(bar.BuildFolderToolbarMenu(folders[1]), "Remove folder toolbar");
-                Assert.Equal(root, Ui.Load().folderToolbars[Ui.Device].Single().path);
-                Button button = Ui.Buttons(bar).Single();
-                Assert.Equal(Path.GetFileName(root) + " »", button.Text);
-
-                // Placed automatically, the toolbar goes with the aligned group; a drag places it.
+                // Placed automatically, toolbars go with the aligned group; a drag places one, and
+                // the group closes up behind it at once.
                 Ui.Click(bar.BuildBarMenu(), "Alignment", "Right");
-                Assert.Equal(bar.Controls.OfType<Label>().Single().Left - 4, button.Right);
-                dragged = button.Left - 200;
+                Button[] buttons = Ui.Buttons(bar).ToArray();
+                Assert.Equal(Path.GetFileName(root) + " »", buttons[0].Text);
+                int groupRight = bar.Controls.OfType<Label>().Single().Left - 4;
+                Assert.Equal(groupRight, buttons[1].Right);
+                dragged = buttons[1].Left - 200;
                 Cursor.Position = new Point(700, 690);
-                Mouse(button, "OnMouseDown");
+                Mouse(buttons[1], "OnMouseDown");
                 Cursor.Position = new Point(500, 690);
-                Mouse(button, "OnMouseMove");
-                Ui.Quiet(() => Mouse(button, "OnMouseUp"));
-                Assert.Equal(dragged, Ui.Load().folderToolbars[Ui.Device].Single().xPosition);
+                Mouse(buttons[1], "OnMouseMove");
+                Ui.Quiet(() => Mouse(buttons[1], "OnMouseUp"));
+                Assert.Equal(dragged, Ui.Load().folderToolbars[Ui.Device][1].xPosition);
+                Assert.Equal(groupRight, buttons[0].Right);
+
+                Ui.Click(bar.BuildFolderToolbarMenu(folders[0]), "Remove folder toolbar");
+                Assert.Equal(empty, Ui.Load().folderToolbars[Ui.Device].Single().path);
             });
             Ui.Run((controller, bar) => Assert.Equal(dragged, Ui.Buttons(bar).Single().Left));
         }
