@@ -112,6 +112,20 @@ namespace SyviDor
             Save(loaded);
             SetStartup(loaded.startWithWindows);
 
+            if (restoredHistoricalBrokenShortcuts)
+            {
+                // Renamed once its items are saved in config.json; left in place, it would refill
+                // a config that the user empties later, on every start.
+                try
+                {
+                    File.Move(historicalBrokenPath, historicalBrokenPath + "-recovered-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.Write("Retiring the recovered config.json.broken", ex);
+                }
+            }
+
             // At most one notice is shown. Recovery from .broken takes precedence over repair, and
             // repair takes precedence over backup restore.
             if (restoredHistoricalBrokenShortcuts)

@@ -37,6 +37,8 @@ namespace SyviDor.Tests
             Assert.Equal(@"C:\Old\old.exe", Ui.Shortcuts(config).Single().path);
             Assert.Contains("\"version\": 12", File.ReadAllText(Directory.GetFiles(folder, "config.empty-reset-*.json").Single()));
             Assert.Equal("Old", Ui.Shortcuts(Ui.Load()).Single().name);
+            Ui.WriteConfig("{'monitors': {'Display 1': []}}");
+            Assert.Empty(Ui.Shortcuts(Ui.Load()));
         }
 
         private static AppConfig LoadWithNotice(string notice)
