@@ -53,7 +53,7 @@ namespace SyviDor
                     string previousPath = ConfigPath + ".previous";
                     // Recovery order is: the repaired original, then the last good copy kept by
                     // Save, then a temporary file left by an interrupted save.
-                    if (TryLoadFile(previousPath, out loaded, out Exception previousError))
+                    if (TryLoadFile(previousPath, out loaded, out _))
                     {
                         restoredAutomaticBackup = true;
                         ErrorLog.Write("Restored settings from config.json.previous. Broken file preserved at " + brokenBackup, originalError);
@@ -61,7 +61,7 @@ namespace SyviDor
                     else
                     {
                         string temporaryPath = ConfigPath + ".tmp";
-                        if (TryLoadFile(temporaryPath, out loaded, out Exception temporaryError))
+                        if (TryLoadFile(temporaryPath, out loaded, out _))
                         {
                             restoredAutomaticBackup = true;
                             ErrorLog.Write("Restored settings from config.json.tmp. Broken file preserved at " + brokenBackup, originalError);
@@ -519,8 +519,7 @@ namespace SyviDor
                         if (string.IsNullOrWhiteSpace(item.path)) continue;
                         if (string.IsNullOrWhiteSpace(item.name))
                         {
-                            FolderToolbarItem suggested = FolderToolbarItem.FromPath(item.path);
-                            item.name = suggested.name;
+                            item.name = FolderToolbarItem.FromPath(item.path).name;
                         }
                         // Files older than version 11 have no meaningful xPosition, so it is reset
                         // to -1, which is also the lowest accepted value.
@@ -624,7 +623,7 @@ namespace SyviDor
                     {
                         // The path is quoted so that spaces in it survive when Windows runs the
                         // Run entry.
-                        string command = "\"" + System.Windows.Forms.Application.ExecutablePath + "\"";
+                        string command = "\"" + Application.ExecutablePath + "\"";
                         key.SetValue(StartupValueName, command, RegistryValueKind.String);
                     }
                     else

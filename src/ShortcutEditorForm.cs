@@ -167,8 +167,7 @@ namespace SyviDor
                 iconPathBox.Text = existing.iconPath == null ? "" : existing.iconPath;
                 // Out-of-range stored indices are clamped rather than rejected. For example, -1
                 // becomes 0 and 12000 becomes 9999.
-                int safeIndex = Math.Max(0, Math.Min((int)iconIndexBox.Maximum, existing.iconIndex));
-                iconIndexBox.Value = safeIndex;
+                iconIndexBox.Value = Math.Max(0, Math.Min((int)iconIndexBox.Maximum, existing.iconIndex));
             }
 
             // The first preview is deferred until the dialog is shown, after all boxes hold their
