@@ -462,10 +462,10 @@ namespace SyviDor
             {
                 List<ShortcutItem> source = config.monitors[key];
                 List<ShortcutItem> clean = new List<ShortcutItem>();
-                bool wasLaunchOnly = false;
+                bool wasLaunchOnMonitor = false;
                 // Before version 12, launch-on-monitor was a per-monitor flag. It is moved onto
                 // each shortcut of that monitor as forceToMonitor.
-                if (originalVersion < 12) config.launchOnMonitor.TryGetValue(key, out wasLaunchOnly);
+                if (originalVersion < 12) config.launchOnMonitor.TryGetValue(key, out wasLaunchOnMonitor);
                 if (source != null)
                 {
                     foreach (ShortcutItem item in source)
@@ -495,7 +495,7 @@ namespace SyviDor
                             item.path = ShortcutItem.CleanPath(item.path);
                         }
                         if (string.IsNullOrWhiteSpace(item.name)) item.name = ShortcutItem.SuggestName(item.path, item.arguments);
-                        if (originalVersion < 12 && wasLaunchOnly) item.forceToMonitor = true;
+                        if (originalVersion < 12 && wasLaunchOnMonitor) item.forceToMonitor = true;
                         clean.Add(item);
                     }
                 }
