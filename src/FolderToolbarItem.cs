@@ -21,7 +21,7 @@ namespace SyviDor
             // A drive root such as C:\ has no last part, so it keeps its own text as the name.
             string name = Path.GetFileName(cleaned.TrimEnd('\\', '/'));
             if (string.IsNullOrWhiteSpace(name)) name = cleaned;
-            return new FolderToolbarItem { path = cleaned, name = name, xPosition = -1 };
+            return new FolderToolbarItem { path = cleaned, name = name };
         }
     }
 }
